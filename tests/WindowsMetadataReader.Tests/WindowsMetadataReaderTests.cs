@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -44,7 +45,7 @@ public sealed class WindowsMetadataReaderTests : IDisposable {
     }
 
     static byte[] Jpeg(params byte[][] app1Payloads) {
-        var bytes = new System.Collections.Generic.List<byte> { 0xFF, 0xD8 };
+        List<byte> bytes = new List<byte> { 0xFF, 0xD8 };
         foreach (byte[] payload in app1Payloads) {
             bytes.AddRange(new byte[] { 0xFF, 0xE1, (byte)((payload.Length + 2) >> 8), (byte)(payload.Length + 2) });
             bytes.AddRange(payload);
