@@ -265,7 +265,7 @@ internal sealed class TiffMetadata
                     Array.Copy(bytes, position, ieee, 0, size);
                     // Float bytes must be in the machine's byte order before conversion.
                     if (little != BitConverter.IsLittleEndian) Array.Reverse(ieee);
-                    values.Add((size == 4 ? BitConverter.ToSingle(ieee, 0) : BitConverter.ToDouble(ieee, 0)).ToString(Invariant)); break;
+                    values.Add(size == 4 ? BitConverter.ToSingle(ieee, 0).ToString(Invariant) : BitConverter.ToDouble(ieee, 0).ToString(Invariant)); break;
                 default: values.Add(value.ToString(Invariant)); break;
             }
         }

@@ -50,7 +50,7 @@ internal static class WindowsMetadataReader {
     static string Escape(string text) {
         // "%" must be replaced first, or the escapes added afterwards would themselves be
         // re-escaped. For example, "a\tb%" becomes "a%09b%25".
-        return text.Replace("%", "%25").Replace("\t", "%09").Replace("\r", "%0D").Replace("\n", "%0A").Replace("\0", "\\0");
+        return text.Replace("%", "%25").Replace("\t", "%09").Replace("\r", "%0D").Replace("\n", "%0A").Replace("\0", "%00");
     }
 
     static void ReadOriginal(string path, Action<string, string, string> emit) {

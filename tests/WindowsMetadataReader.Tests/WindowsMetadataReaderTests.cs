@@ -142,7 +142,7 @@ public sealed class WindowsMetadataReaderTests : IDisposable {
         TiffWriter tiff = new TiffWriter(false);
         int exif = tiff.Add(0,
             (37380, 10, tiff.U32(-1, 3)),
-            (37379, 11, Enumerable.Reverse(BitConverter.GetBytes(1.5f)).ToArray()),
+            (37379, 11, Enumerable.Reverse(BitConverter.GetBytes(0.1f)).ToArray()),
             (37382, 12, Enumerable.Reverse(BitConverter.GetBytes(-2.25)).ToArray()),
             (37510, 7, new byte[10]),
             (36864, 7, Encoding.ASCII.GetBytes("0231")));
@@ -155,7 +155,7 @@ public sealed class WindowsMetadataReaderTests : IDisposable {
         string[] rows = Read("values.tif", tiff.ToArray(first));
 
         Assert.Contains("Original\tExif / ExposureBiasValue\t-1/3", rows);
-        Assert.Contains("Original\tExif / BrightnessValue\t1.5", rows);
+        Assert.Contains("Original\tExif / BrightnessValue\t0.1", rows);
         Assert.Contains("Original\tExif / SubjectDistance\t-2.25", rows);
         Assert.Contains("Original\tExif / UserComment\t<10 bytes of binary data>", rows);
         Assert.Contains("Original\tExif / ExifVersion\t0231", rows);
@@ -206,9 +206,9 @@ public sealed class WindowsMetadataReaderTests : IDisposable {
         Sidecar("escape.xmp", Packet("<rdf:Description dc:format=\"x\"><dc:description>50%&#9;off&#13;&#10;now</dc:description></rdf:Description>" +
             "<rdf:Description dc:format=\"x\"/>"));
 
-        string[] rows = Read("escape.tif", tiff.ToArray(tiff.Add(0, (315, 2, TiffWriter.Ascii("A\0B")))));
+        string[] rows = Read("escape.tif", tiff.ToArray(tiff.Add(0, (315, 2, TiffWriter.Ascii("A\0B\\0")))));
 
-        Assert.Contains("Original\tTIFF / Artist\tA\\0B", rows);
+        Assert.Contains("Original\tTIFF / Artist\tA%00B\\0", rows);
         Assert.Contains("XMP sidecar\tdc:description\t50%25%09off%0D%0Anow", rows);
         Assert.Single(rows, row => row == "XMP sidecar\tdc:format\tx");
     }
