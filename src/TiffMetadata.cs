@@ -199,7 +199,7 @@ internal sealed class TiffMetadata
             long size = countValue * (long)Sizes[type];
             // Values of four bytes or less sit inline in the entry's last four bytes; larger ones
             // are stored at an offset counted from the TIFF header, not from the file start.
-            long valueOffset = size <= 4 ? offset + 2 + position + 8 : (long)(begin + Number(bytes, position + 8, 4));
+            long valueOffset = size <= 4 ? offset + 2 + position + 8 : begin + Number(bytes, position + 8, 4);
             // Written as a subtraction so that a huge offset plus size cannot overflow past the
             // limit.
             if (valueOffset < begin || size > limit - valueOffset) continue;
@@ -255,7 +255,7 @@ internal sealed class TiffMetadata
             switch (entry.Type)
             {
                 case 5: values.Add(value + "/" + Number(bytes, position + 4, 4)); break;
-                case 10: values.Add(((int)value) + "/" + (int)Number(bytes, position + 4, 4)); break;
+                case 10: values.Add((int)value + "/" + (int)Number(bytes, position + 4, 4)); break;
                 case 6: values.Add(((sbyte)value).ToString(Invariant)); break;
                 case 8: values.Add(((short)value).ToString(Invariant)); break;
                 case 9: values.Add(((int)value).ToString(Invariant)); break;
@@ -380,7 +380,7 @@ internal sealed class TiffMetadata
             if (sample != null)
             {
                 // The three decoded bytes form a 24-bit count, with the low byte first.
-                uint count = (uint)(DecodeSonyByte(sample[0]) | (uint)(DecodeSonyByte(sample[1]) << 8) | (uint)(DecodeSonyByte(sample[2]) << 16));
+                uint count = DecodeSonyByte(sample[0]) | (DecodeSonyByte(sample[1]) << 8) | (DecodeSonyByte(sample[2]) << 16);
                 emit("MakerSony / ShutterCount", count.ToString(Invariant));
             }
         }
