@@ -153,10 +153,10 @@ internal sealed class TiffMetadata
                     if (length < 2 || offset + length + 2 > stream.Length) break;
                     if (segment[1] == 225 && length >= 16)
                     {
-                        var header6 = Read(stream, offset + 4, 6);
+                        var identifier = Read(stream, offset + 4, 6);
                         // The TIFF data starts after the 6-byte Exif identifier and ends with the
                         // segment.
-                        if (Encoding.ASCII.GetString(header6) == "Exif\0\0") metadata = Open(stream, offset + 10, offset + length + 2);
+                        if (Encoding.ASCII.GetString(identifier) == "Exif\0\0") metadata = Open(stream, offset + 10, offset + length + 2);
                         else if (length > 2 + "http://ns.adobe.com/xap/1.0/\0".Length && Encoding.ASCII.GetString(Read(stream, offset + 4, "http://ns.adobe.com/xap/1.0/\0".Length)) == "http://ns.adobe.com/xap/1.0/\0")
                             xmp(Read(stream, offset + 4 + "http://ns.adobe.com/xap/1.0/\0".Length, (int)length - 2 - "http://ns.adobe.com/xap/1.0/\0".Length));
                     }
